@@ -37,16 +37,19 @@ internal sealed class MainWindow : Window
         var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(DataFolder, "WebView2"));
         await webView.EnsureCoreWebView2Async(environment);
         var core = webView.CoreWebView2;
-        audio = new WindowsAudioStore(Path.Combine(DataFolder, "audio"));
-        images = new WindowsImageStore(Path.Combine(DataFolder, "photos"));
-        videos = new WindowsVideoStore(Path.Combine(DataFolder, "videos"));
+        var audioFolder = Path.Combine(DataFolder, "audio");
+        var photosFolder = Path.Combine(DataFolder, "photos");
+        var videosFolder = Path.Combine(DataFolder, "videos");
+        audio = new WindowsAudioStore(audioFolder);
+        images = new WindowsImageStore(photosFolder);
+        videos = new WindowsVideoStore(videosFolder);
         var scoreBackup = new WindowsScoreBackupSave(Path.Combine(DataFolder, "backup"), this,
             (token, status) => Post(new { type = "scoreBackup", token, status }));
         reminders = new WindowsReminders(DataFolder, Notify);
         Map(core, "app.belratec.local", Path.Combine(AppContext.BaseDirectory, "web"));
-        Map(core, "saved-audio.belratec.local", Path.Combine(DataFolder, "audio"));
-        Map(core, "photos.belratec.local", Path.Combine(DataFolder, "photos"));
-        Map(core, "videos.belratec.local", Path.Combine(DataFolder, "videos"));
+        Map(core, "saved-audio.belratec.local", audioFolder);
+        Map(core, "photos.belratec.local", photosFolder);
+        Map(core, "videos.belratec.local", videosFolder);
         core.AddHostObjectToScript("audio", audio);
         core.AddHostObjectToScript("images", images);
         core.AddHostObjectToScript("videos", videos);
