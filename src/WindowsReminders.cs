@@ -54,13 +54,14 @@ internal sealed class WindowsReminders : IDisposable
                 // Entries without an HH:mm time or a days array are skipped rather than failing
                 // the whole payload.
                 if (!item.TryGetProperty("time", out var rawTime) ||
+                    rawTime.ValueKind != JsonValueKind.String ||
                     !TimeOnly.TryParseExact(rawTime.GetString(), "HH:mm", out var time) ||
                     !item.TryGetProperty("days", out var rawDays) ||
                     rawDays.ValueKind != JsonValueKind.Array)
                     continue;
                 var days = new HashSet<DayOfWeek>();
                 foreach (var day in rawDays.EnumerateArray())
-                    if (day.TryGetInt32(out var value) && value is >= 0 and <= 6)
+                    if (day.ValueKind == JsonValueKind.Number && day.TryGetInt32(out var value) && value is >= 0 and <= 6)
                         days.Add((DayOfWeek)value);
                 if (days.Count == 0) continue;
                 var message = item.TryGetProperty("message", out var rawMessage) ? rawMessage.GetString() : null;
