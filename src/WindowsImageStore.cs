@@ -57,8 +57,7 @@ public sealed class WindowsImageStore
             if (base64 is null || base64.Length > 2_796_204) return "{\"ok\":false}";
             var bytes = Convert.FromBase64String(base64);
             if (bytes.Length > MaxImageBytes || !ValidateImage(bytes, mime)) return "{\"ok\":false}";
-            var uri = Store(bytes, mime);
-            return JsonSerializer.Serialize(new { ok = true, url = uri });
+            return JsonSerializer.Serialize(new { ok = true, url = Store(bytes, mime) });
         }
         catch { return "{\"ok\":false}"; }
     }
