@@ -57,7 +57,7 @@ public sealed class WindowsVideoStore
         if(token!=receivedToken||staging==null||offset!=written||encoded==null||encoded.Length>262144)return false;
         try
         {
-            byte[] chunk;chunk=Convert.FromBase64String(encoded);
+            var chunk=Convert.FromBase64String(encoded);
             // Chunks may not push the file past 2 GiB or past the declared size.
             if(chunk.Length<1||chunk.Length>192*1024||written+chunk.Length>MaxBytes||(expected>0&&written+chunk.Length>expected))return false;
             using var stream=new FileStream(staging,FileMode.Append,FileAccess.Write,FileShare.None);
